@@ -65,6 +65,7 @@ namespace SolvaRo.Setup.Tests
         /// <summary>The flow in a real SetupWindow on screen, with this thread as its UI thread.</summary>
         public SetupWindow Show(Flow flow)
         {
+            Theme.Load();
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var w = new SetupWindow(flow);
             _windows.Add(w);
