@@ -19,7 +19,7 @@ namespace SolvaRo.Setup.Tests
         public void SemVerOrders(string a, string b, int sign) => Assert.Equal(sign, System.Math.Sign(SemVer.Compare(a, b)));
 
         [Fact]
-        public void LogTailHandsOnWholeLinesAndStartsOverOnAShorterFile()
+        public void LogTailHandsOnWholeLinesOnlyAndReadsNothingFromAShorterFile()
         {
             using (var box = new Sandbox())
             {
