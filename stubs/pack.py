@@ -27,6 +27,7 @@ package = "%s-%s-full.nupkg" % (o.id, o.version)
 with zipfile.ZipFile(os.path.join(o.out, package), "w", zipfile.ZIP_DEFLATED) as z:
     z.writestr(o.id + ".nuspec", nuspec)
     z.write(app, "lib/app/" + o.exe)
+app_bytes = os.path.getsize(app) + len(nuspec)
 os.remove(app)
 
 data = open(os.path.join(o.out, package), "rb").read()
@@ -34,8 +35,6 @@ setup = "%s-Setup.exe" % o.id
 with open(os.path.join(o.out, setup), "wb") as f:
     f.write(open(o.velopack, "rb").read() + data + struct.pack("<q", len(data)) + b"VPKSETUP")
 
-with zipfile.ZipFile(os.path.join(o.out, package)) as z:
-    app_bytes = sum(i.file_size for i in z.infolist() if i.filename.startswith("lib/app/")) + len(nuspec)
 feed = {"version": o.version, "title": o.title, "exe": o.exe, "package": package, "setup": setup,
         "packageBytes": len(data), "appBytes": app_bytes}
 with open(os.path.join(o.out, "feed.json"), "w") as f:

@@ -133,15 +133,16 @@ namespace SolvaRo.Setup.Tests
             {
                 var edition = Path.Combine(box.Dir, "edition.json");
                 File.WriteAllText(edition, "{\"id\": \"imageposter\", \"stem\": \"ImagePoster\", \"name\": \"ImagePoster\", \"accent\": \"#4FA3FF\"}");
-                var feed = box.Pack("1.0.0", "SybedorDev.Module.ImagePoster");
+                var module = new Target("SybedorDev.Module.ImagePoster", "SolvaRo.exe");
+                var feed = box.Pack("1.0.0", module.AppId);
                 Assert.Equal(0, box.Setup(edition, "--silent", "--feed", feed).code);
-                Assert.Equal("1.0.0", new Target("SybedorDev.Module.ImagePoster", "SolvaRo.exe").InstalledVersion);
+                Assert.Equal("1.0.0", module.InstalledVersion);
 
-                Directory.Delete(new Target("SybedorDev.Module.ImagePoster", "SolvaRo.exe").Root, true);
+                Directory.Delete(module.Root, true);
                 Directory.CreateDirectory(Hub.Current);
                 File.WriteAllText(Hub.AppExe, "");
                 Assert.Equal(0, box.Setup(edition, "--silent", "--feed", feed).code);
-                Assert.False(Directory.Exists(new Target("SybedorDev.Module.ImagePoster", "SolvaRo.exe").Root));
+                Assert.False(Directory.Exists(module.Root));
             }
         }
 
