@@ -111,11 +111,13 @@ namespace SolvaRo.Setup
                     "SybedorDev.Hub", "current", "SolvaRo.exe");
                 if (File.Exists(k)) return true;
                 var packages = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages");
-                if (Directory.Exists(packages) && Directory.EnumerateDirectories(packages, StoreFamilyPrefix + "*").Any()) return true;
+                try { if (Directory.Exists(packages) && Directory.EnumerateDirectories(packages, StoreFamilyPrefix + "*").Any()) return true; }
+                catch { }
                 Mutex probe;
                 // The app's named mutex exists only while an instance runs, so opening it proves
-                // one is running.
-                if (Mutex.TryOpenExisting("Local\\SolvaRo.App", out probe)) { probe.Dispose(); return true; }
+                // one is running; being denied it proves the same, as for a hub that runs elevated.
+                try { if (Mutex.TryOpenExisting("Local\\SolvaRo.App", out probe)) { probe.Dispose(); return true; } }
+                catch (UnauthorizedAccessException) { return true; }
             }
             catch { }
             return false;

@@ -22,8 +22,9 @@ namespace SolvaRo.Setup
                 if (!File.Exists(_path)) return new string[0];
                 using (var s = new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 {
-                    // Nothing new since the last read, or the file was replaced with a shorter
-                    // one.
+                    // A file replaced with a shorter one is read again from its start.
+                    if (s.Length < _pos) { _pos = 0; _partial = ""; }
+                    // Nothing new since the last read.
                     if (s.Length <= _pos) return new string[0];
                     s.Seek(_pos, SeekOrigin.Begin);
                     // Reads everything written since the last poll in one go. The position

@@ -19,7 +19,7 @@ namespace SolvaRo.Setup.Tests
         public void SemVerOrders(string a, string b, int sign) => Assert.Equal(sign, System.Math.Sign(SemVer.Compare(a, b)));
 
         [Fact]
-        public void LogTailHandsOnWholeLinesOnlyAndReadsNothingFromAShorterFile()
+        public void LogTailHandsOnWholeLinesOnlyAndStartsOverOnAShorterFile()
         {
             using (var box = new Sandbox())
             {
@@ -31,7 +31,7 @@ namespace SolvaRo.Setup.Tests
                 File.AppendAllText(log, "o\nthree");
                 Assert.Equal(new[] { "two" }, tail.ReadNew());
                 File.WriteAllText(log, "x\n");
-                Assert.Empty(tail.ReadNew());
+                Assert.Equal(new[] { "x" }, tail.ReadNew());
             }
         }
 
