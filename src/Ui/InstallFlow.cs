@@ -6,7 +6,7 @@ namespace SolvaRo.Setup.Ui
 {
     /// <summary>
     /// Drives one install: fetch the newest release, compare it with what is installed, then
-    /// install, update or reinstall. W, Flow, Release, Target and Edition are used as they stand.
+    /// install, update or reinstall.
     /// </summary>
     internal sealed class InstallFlow : Flow
     {
