@@ -16,18 +16,18 @@ namespace SolvaRo.Setup.Ui
     /// <summary>What the window shows, page after page; the window starts it once it is on screen.</summary>
     internal abstract class Flow
     {
-        protected SetupWindow W { get; private set; }
+        protected SetupWindow Window { get; private set; }
 
         internal void Begin(SetupWindow window)
         {
-            W = window;
+            Window = window;
             Start();
         }
 
         protected abstract void Start();
 
         protected ButtonSpec CloseButton(ButtonStyle style, bool isDefault = false)
-            => new ButtonSpec("Close", style, () => W.Close(), isDefault);
+            => new ButtonSpec("Close", style, () => Window.Close(), isDefault);
 
         /// <summary>The failure page of every flow: what went wrong, its log, and Try again.</summary>
         protected View Failed(string eyebrow, string heading, JobResult r, Action retry, bool offline = false)

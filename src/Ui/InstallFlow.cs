@@ -32,11 +32,11 @@ namespace SolvaRo.Setup.Ui
             {
                 // This check runs before the splash and the download, so when the hub already
                 // carries this module the page shows at once and nothing is fetched.
-                W.ShowView(IncludedInHub());
+                Window.ShowView(IncludedInHub());
                 return;
             }
 
-            W.ShowView(new View { Splash = true });
+            Window.ShowView(new View { Splash = true });
             // Starts the 700 ms floor before the fetch, so a fast download still keeps the splash
             // up that long, and a slow one adds nothing on top of it.
             Task min = Task.Delay(700);
@@ -49,7 +49,7 @@ namespace SolvaRo.Setup.Ui
                 // The floor also holds on failure, so the error page never replaces a splash that
                 // has barely appeared.
                 await min;
-                W.ShowView(new View
+                Window.ShowView(new View
                 {
                     Eyebrow = "Setup stopped",
                     Dot = Theme.Red,
@@ -76,7 +76,7 @@ namespace SolvaRo.Setup.Ui
             // applies only before the choice page.
             if (installed == null) { Run(Mode.Install); return; }
             await Task.Delay(250);
-            W.ShowView(Choice(installed));
+            Window.ShowView(Choice(installed));
         }
 
         /// <summary>
@@ -110,7 +110,7 @@ namespace SolvaRo.Setup.Ui
                 else { var psi = new ProcessStartInfo("solvaro://module/" + Edition.Id) { UseShellExecute = true }; Process.Start(psi)?.Dispose(); }
             }
             catch { }
-            W.Close();
+            Window.Close();
         }
 
         private View Choice(string installed)
@@ -168,7 +168,7 @@ namespace SolvaRo.Setup.Ui
         private async void Run(Mode mode)
         {
             var job = new InstallJob(_release, _target);
-            W.ShowView(new View
+            Window.ShowView(new View
             {
                 Splash = true,
                 Version = _release.Version,
@@ -176,12 +176,12 @@ namespace SolvaRo.Setup.Ui
                 Status = (mode == Mode.Update ? "Updating " : mode == Mode.Reinstall ? "Reinstalling " : "Installing ") + Name,
             });
 
-            var r = await W.RunJob(job);
+            var r = await Window.RunJob(job);
             // After success the 100% bar holds for 500 ms before the result page. A failure moves
             // on after 150 ms.
             await Task.Delay(r.Ok ? 500 : 150);
 
-            W.ShowView(r.Ok ? Done(mode) : Failed("Setup stopped", "Couldn’t install", r, () => Run(mode), true));
+            Window.ShowView(r.Ok ? Done(mode) : Failed("Setup stopped", "Couldn’t install", r, () => Run(mode), true));
         }
 
         private View Done(Mode mode)
@@ -206,7 +206,7 @@ namespace SolvaRo.Setup.Ui
             // The window closes right after the launch call. Nothing here waits for the app or
             // checks that it started.
             _target.Open();
-            W.Close();
+            Window.Close();
         }
 
         private static void GetAll()

@@ -20,7 +20,7 @@ namespace SolvaRo.Setup.Ui
         {
             if (_confirmed) { Run(); return; }
 
-            W.ShowView(new View
+            Window.ShowView(new View
             {
                 Eyebrow = "Uninstall",
                 Heading = "Remove " + Edition.AppName + "?",
@@ -29,7 +29,7 @@ namespace SolvaRo.Setup.Ui
                     : "Every module stops and is removed, and the widgets that use them stop working until you install SolvaRo again. Your settings stay on this PC.",
                 Buttons =
                 {
-                    new ButtonSpec("Cancel", ButtonStyle.Outline, W.Close),
+                    new ButtonSpec("Cancel", ButtonStyle.Outline, Window.Close),
                     new ButtonSpec("Remove", ButtonStyle.Danger, Run, true),
                 },
             });
@@ -40,14 +40,14 @@ namespace SolvaRo.Setup.Ui
             var job = new RemoveJob(_target);
             // InstalledVersion is read before the removal runs, so the splash shows the version
             // being removed.
-            W.ShowView(new View { Splash = true, Job = job, Status = "Removing " + Edition.AppName, Version = _target.InstalledVersion });
+            Window.ShowView(new View { Splash = true, Job = job, Status = "Removing " + Edition.AppName, Version = _target.InstalledVersion });
 
-            var r = await W.RunJob(job);
+            var r = await Window.RunJob(job);
             // Uses the same timing as installing: 500 ms holding the full bar on success, 150 ms
             // on failure.
             await Task.Delay(r.Ok ? 500 : 150);
 
-            W.ShowView(r.Ok
+            Window.ShowView(r.Ok
                 ? (View)new View
                 {
                     Eyebrow = "Uninstalled",
