@@ -91,7 +91,7 @@ namespace SolvaRo.Setup
         /// Asks the running app to quit and waits for it, when it is a module app or a version that understands
         /// being asked.
         /// </summary>
-        protected void CloseHub(Target target, string version, double floor, double ceiling)
+        protected void CloseApp(Target target, string version, double floor, double ceiling)
         {
             // An older hub that does not understand --quit is left running rather than being sent
             // it.
@@ -241,7 +241,7 @@ namespace SolvaRo.Setup
             // Download took 0 to 0.4. From here, later steps from 0.25 to 1 map onto 0.4 to 1 of
             // the bar, so the step values below read as if the download ended at 0.25.
             Squeeze(0.25, Downloaded, 1);
-            CloseHub(_target, installed, 0.25, 0.30);
+            CloseApp(_target, installed, 0.25, 0.30);
 
             Step(0.30, 0.34, "Getting ready", 1);
             var staging = Path.Combine(dir, "VelopackTemp");
@@ -288,7 +288,7 @@ namespace SolvaRo.Setup
                 // The same squeeze as an apply, from 0.10: for example 0.53 maps to 0.4 + 0.43/0.9
                 // × 0.6 ≈ 0.69.
                 Squeeze(0.10, Downloaded, 1);
-                CloseHub(_target, installed, 0.10, 0.16);
+                CloseApp(_target, installed, 0.10, 0.16);
 
                 Step(0.12, 0.18, "Getting ready", 1);
                 var nupkg = Path.Combine(_target.Root, "packages", _release.PackageFile);
@@ -341,7 +341,7 @@ namespace SolvaRo.Setup
 
                 var installed = _target.InstalledVersion;
                 Step(0, 0.06, "Closing " + Setup.Edition.AppName, 1);
-                CloseHub(_target, installed, 0.06, 0.18);
+                CloseApp(_target, installed, 0.06, 0.18);
 
                 Step(0.18, 0.24, "Closing " + Setup.Edition.AppName, 1);
                 var r = RunVelopack(_target.UpdateExe, "uninstall --silent --log \"" + log + "\"", log,
