@@ -107,9 +107,9 @@ namespace SolvaRo.Setup
                 // Checked cheapest first; each later probe covers a hub that the earlier ones
                 // cannot see.
                 if (new Target("SybedorDev.Hub", "SolvaRo.exe").InstalledVersion != null) return true;
-                var k = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                var hubExe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "SybedorDev.Hub", "current", "SolvaRo.exe");
-                if (File.Exists(k)) return true;
+                if (File.Exists(hubExe)) return true;
                 var packages = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages");
                 try { if (Directory.Exists(packages) && Directory.EnumerateDirectories(packages, StoreFamilyPrefix + "*").Any()) return true; }
                 catch { }
