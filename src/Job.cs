@@ -109,7 +109,7 @@ namespace SolvaRo.Setup
             using (var proc = Process.Start(p))
             {
                 var tail = new LogTail(log);
-                var error = (string)null;
+                string error = null;
                 var waited = Stopwatch.StartNew();
                 while (true)
                 {

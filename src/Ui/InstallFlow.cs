@@ -55,8 +55,8 @@ namespace SolvaRo.Setup.Ui
                     Dot = Theme.Red,
                     Heading = "Couldn’t download " + Edition.AppName,
                     Body = ex.Message,
-                    Link = (ex as SetupException) != null && ((SetupException)ex).Log != null
-                        ? new ButtonSpec("Open setup log", ButtonStyle.Link, () => OpenLog(((SetupException)ex).Log)) : null,
+                    Link = ex is SetupException se && se.Log != null
+                        ? new ButtonSpec("Open setup log", ButtonStyle.Link, () => OpenLog(se.Log)) : null,
                     Buttons =
                     {
                         OfflineButton() ?? CloseButton(ButtonStyle.Outline),

@@ -48,7 +48,7 @@ namespace SolvaRo.Setup.Ui
             await Task.Delay(r.Ok ? 500 : 150);
 
             Window.ShowView(r.Ok
-                ? (View)new View
+                ? new View
                 {
                     Eyebrow = "Uninstalled",
                     Dot = Theme.Dim,
