@@ -96,7 +96,7 @@ namespace SolvaRo.Setup
             // An older hub that does not understand --quit is left running rather than being sent
             // it.
             if (!target.IsRunning || (!target.IsModuleApp && !Target.Understands(version))) return;
-            Step(floor, ceiling, "Closing " + Setup.Edition.AppName, 3);
+            Step(floor, ceiling, "Closing " + Edition.AppName, 3);
             if (target.Send(new[] { "--quit" })) target.WaitUntil(() => !target.IsRunning, TimeSpan.FromSeconds(20));
         }
 
@@ -174,7 +174,7 @@ namespace SolvaRo.Setup
 
         private string Title => _release.Title;
 
-        private static string Blocked => "Something on this PC, most likely your antivirus, blocked " + Setup.Edition.AppName + "'s files. Allow " + Setup.Edition.AppName + " in your antivirus, then try again.";
+        private static string Blocked => "Something on this PC, most likely your antivirus, blocked " + Edition.AppName + "'s files. Allow " + Edition.AppName + " in your antivirus, then try again.";
 
         /// <summary>
         /// Downloaded before anything is closed, and the first 40% of the bar.
@@ -337,13 +337,13 @@ namespace SolvaRo.Setup
             {
                 // With no Update.exe there is nothing to drive; no log is given because none was
                 // written.
-                if (!File.Exists(_target.UpdateExe)) return new JobResult { Error = Setup.Edition.AppName + "'s uninstaller is missing from " + _target.Root + "." };
+                if (!File.Exists(_target.UpdateExe)) return new JobResult { Error = Edition.AppName + "'s uninstaller is missing from " + _target.Root + "." };
 
                 var installed = _target.InstalledVersion;
-                Step(0, 0.06, "Closing " + Setup.Edition.AppName, 1);
+                Step(0, 0.06, "Closing " + Edition.AppName, 1);
                 CloseApp(_target, installed, 0.06, 0.18);
 
-                Step(0.18, 0.24, "Closing " + Setup.Edition.AppName, 1);
+                Step(0.18, 0.24, "Closing " + Edition.AppName, 1);
                 var r = RunVelopack(_target.UpdateExe, "uninstall --silent --log \"" + log + "\"", log,
                     line =>
                     {

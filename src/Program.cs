@@ -18,7 +18,7 @@ namespace SolvaRo.Setup
             Theme.Load();
 
             // A module's setup wears its edition's accent colour.
-            if (Setup.Edition.IsSingle) Theme.SetAccent(Setup.Edition.Accent);
+            if (Edition.IsSingle) Theme.SetAccent(Edition.Accent);
 
             var shot = Arg(args, "--shot");
             // Renders screenshots and exits before any install or uninstall logic runs.
@@ -35,8 +35,8 @@ namespace SolvaRo.Setup
 
             if (Has(args, "--uninstall"))
             {
-                var target = new Target(Arg(args, "--app") ?? (Setup.Edition.IsSingle ? Setup.Edition.AppId : "SybedorDev.Hub"),
-                                        Arg(args, "--exe") ?? (Setup.Edition.IsSingle ? Setup.Edition.Exe : "SolvaRo.exe"));
+                var target = new Target(Arg(args, "--app") ?? (Edition.IsSingle ? Edition.AppId : "SybedorDev.Hub"),
+                                        Arg(args, "--exe") ?? (Edition.IsSingle ? Edition.Exe : "SolvaRo.exe"));
 
                 // Windows may run the uninstaller straight from the install folder, which the uninstall deletes,
                 // so it first copies itself off and runs from there.
@@ -53,8 +53,8 @@ namespace SolvaRo.Setup
                 return 0;
             }
 
-            var feed = Arg(args, "--feed") ?? (Setup.Edition.IsSingle ? Setup.Edition.Feed : "https://qaemdev.example/downloads/solvaro-setup.json");
-            var appId = Arg(args, "--app") ?? (Setup.Edition.IsSingle ? Setup.Edition.AppId : "SybedorDev.Hub");
+            var feed = Arg(args, "--feed") ?? (Edition.IsSingle ? Edition.Feed : "https://qaemdev.example/downloads/solvaro-setup.json");
+            var appId = Arg(args, "--app") ?? (Edition.IsSingle ? Edition.AppId : "SybedorDev.Hub");
 
             using (var mutex = OneAtATime())
             {
@@ -64,7 +64,7 @@ namespace SolvaRo.Setup
                 if (Has(args, "--silent"))
                 {
                     // A module's silent install does nothing when the hub is present.
-                    if (Setup.Edition.IsSingle && Setup.Edition.HubPresent()) return 0;
+                    if (Edition.IsSingle && Edition.HubPresent()) return 0;
                     string quietError;
                     try
                     {
@@ -113,7 +113,7 @@ namespace SolvaRo.Setup
             var dir = Path.Combine(Path.GetTempPath(), "SolleMex", "uninstall-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(dir);
             // The name is what shows in Task Manager, so it says what it is.
-            var copy = Path.Combine(dir, Setup.Edition.AppName + " Uninstall.exe");
+            var copy = Path.Combine(dir, Edition.AppName + " Uninstall.exe");
             File.Copy(exe, copy, true);
 
             // Arguments are quoted again because they arrive already split.

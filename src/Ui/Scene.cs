@@ -86,7 +86,7 @@ namespace SolvaRo.Setup.Ui
             // on the same spot. At Intro 0 the side is 56.4 s.
             float side = MarkSide * s * (0.94f + 0.06f * depth);
             // The mark also starts 6 units low and rises to y = 64 as depth reaches 1.
-            RectangleF mark = new RectangleF((Scene.Width * s - side) / 2, (64 + (1 - depth) * 6) * s + (MarkSide * s - side) / 2, side, side);
+            RectangleF mark = new RectangleF((Width * s - side) / 2, (64 + (1 - depth) * 6) * s + (MarkSide * s - side) / 2, side, side);
             Theme.DrawMark(g, mark, st.Alpha * depth);
 
             const float WordmarkSize = 19;
@@ -96,7 +96,7 @@ namespace SolvaRo.Setup.Ui
             using (Font display = Theme.Display(WordmarkSize * s))
             {
                 float w = Theme.WordmarkWidth(g, display);
-                Theme.DrawWordmark(g, display, (Scene.Width * s - w) / 2, 160 * s, wordmarkAlpha);
+                Theme.DrawWordmark(g, display, (Width * s - w) / 2, 160 * s, wordmarkAlpha);
             }
 
             // A splash without a status shows only the mark and the wordmark, with no bar, step or
