@@ -106,10 +106,9 @@ namespace SolvaRo.Setup
             {
                 // Checked cheapest first; each later probe covers a hub that the earlier ones
                 // cannot see.
-                if (new Target("SybedorDev.Hub", "SolvaRo.exe").InstalledVersion != null) return true;
-                var hubExe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "SybedorDev.Hub", "current", "SolvaRo.exe");
-                if (File.Exists(hubExe)) return true;
+                var hub = new Target("SybedorDev.Hub", "SolvaRo.exe");
+                if (hub.InstalledVersion != null) return true;
+                if (File.Exists(hub.AppExe)) return true;
                 var packages = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages");
                 try { if (Directory.Exists(packages) && Directory.EnumerateDirectories(packages, StoreFamilyPrefix + "*").Any()) return true; }
                 catch { }
